@@ -64,7 +64,7 @@ internal sealed class CustomerDiagnostics
         {
             "support.state" => active
                 ? Pass(check, "SUPPORT-ACTIVE", "A support session is active in this launcher.")
-                : check.Result(DiagnosticStatus.Unknown, "SUPPORT-STOPPED", "Support is stopped.",
+                : check.Result(DiagnosticStatus.NotVerified, "SUPPORT-STOPPED", "Support is stopped.",
                     "Support access has not been enabled or was stopped.",
                     "Start support on the Support tab, then run checks again."),
             "support.setup" => Setup(check),
@@ -81,7 +81,7 @@ internal sealed class CustomerDiagnostics
                     "Retry after initialization. If it persists, review RustDesk logs and identity/configuration permissions."),
             "desktop.config" => ReadConfigurationEndpoints(check),
             "id.dns" or "id.tcp" or "relay.dns" or "relay.tcp" => await Network(check, cancellation).ConfigureAwait(false),
-            "desktop.registration" => check.Result(DiagnosticStatus.Unknown, "DESKTOP-SESSION-UNVERIFIED",
+            "desktop.registration" => check.Result(DiagnosticStatus.NotVerified, "DESKTOP-SESSION-UNVERIFIED",
                 "A RustDesk registration and relay session have not been verified by these local probes.",
                 "DNS/TCP success does not prove UDP registration, server-key compatibility, or an authenticated RustDesk session.",
                 "Have the technician connect using the same ID-server settings. Inspect RustDesk connectivity and server logs; verify configured registration and relay destinations under IT policy."),
@@ -92,7 +92,7 @@ internal sealed class CustomerDiagnostics
             "ssh.terminal" => TerminalPrerequisite(check),
             "technician.ssh" when RecordedSshLogin() is { } login => Pass(check, "SSH-LOGIN-RECORDED",
                 $"An SSH login for {Resources.Settings().SshUsername} through the local tunnel was recorded at {login.ToLocalTime():g} during this support session. A login made on this PC looks the same, and this does not prove remote commands or desktop access."),
-            _ => check.Result(DiagnosticStatus.Unknown, "TECHNICIAN-UNVERIFIED",
+            _ => check.Result(DiagnosticStatus.NotVerified, "TECHNICIAN-UNVERIFIED",
                 "This check requires a real connection from the technician; it has not been confirmed by this app.",
                 "Local checks cannot confirm the technician's network, credentials, desktop permissions, or command access.",
                 check.Id == "technician.desktop"
@@ -115,7 +115,7 @@ internal sealed class CustomerDiagnostics
         {
             return active
                 ? Pass(check, "SUPPORT-SETUP-OK", "No failure was recorded for the active support operation.")
-                : check.Result(DiagnosticStatus.Unknown, "SUPPORT-NO-OPERATION", "There is no active successful support setup to verify.",
+                : check.Result(DiagnosticStatus.NotVerified, "SUPPORT-NO-OPERATION", "There is no active successful support setup to verify.",
                     "Support has not started in this session, or it has stopped.", "Start support and inspect this row if setup fails.");
         }
 
@@ -173,14 +173,14 @@ internal sealed class CustomerDiagnostics
     {
         if (endpoints?.UsesProxy == true)
         {
-            return check.Result(DiagnosticStatus.Unknown, "NET-PROXY", "RustDesk has proxy settings; a direct socket probe would not verify its configured route.",
+            return check.Result(DiagnosticStatus.NotVerified, "NET-PROXY", "RustDesk has proxy settings; a direct socket probe would not verify its configured route.",
                 "Proxy-aware protocol verification is required.", "Have IT verify the configured proxy, its authentication, and RustDesk traffic in proxy logs. No direct connection was attempted by this check.");
         }
 
         var endpoint = check.Id.StartsWith("id.", StringComparison.Ordinal) ? endpoints?.IdServer : endpoints?.RelayServer;
         if (endpoint is null)
         {
-            return check.Result(DiagnosticStatus.Unknown, "NET-ENDPOINT-UNKNOWN", "The destination was not established from the readable RustDesk configuration.",
+            return check.Result(DiagnosticStatus.NotVerified, "NET-ENDPOINT-UNKNOWN", "The destination was not established from the readable RustDesk configuration.",
                 "RustDesk may choose public or relay destinations dynamically; the app will not guess a server.", "Review RustDesk network settings and connection logs for the actual destination. For an allowlist, IT needs that hostname, port, protocol, and direction.");
         }
 
@@ -364,5 +364,5 @@ internal sealed class CustomerDiagnostics
         return File.ReadAllText(path);
     }
 
-    private static DiagnosticResult Pass(DiagnosticCheck check, string code, string text) => check.Result(DiagnosticStatus.Pass, code, text, string.Empty, string.Empty);
+    private static DiagnosticResult Pass(DiagnosticCheck check, string code, string text) => check.Result(DiagnosticStatus.Passed, code, text, string.Empty, string.Empty);
 }

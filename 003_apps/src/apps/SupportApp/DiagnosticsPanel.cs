@@ -287,7 +287,7 @@ sealed class DiagnosticsPanel : UserControl
             DiagnosticResult result = check.Id switch
             {
                 var id when id.StartsWith("technician.", StringComparison.Ordinal) || id == "desktop.registration" =>
-                    check.Result(DiagnosticStatus.Unverified, "TECHNICIAN-UNVERIFIED", "A real technician connection has not been confirmed.",
+                    check.Result(DiagnosticStatus.NotVerified, "TECHNICIAN-UNVERIFIED", "A real technician connection has not been confirmed.",
                         "Local checks cannot establish remote access.", "Have the technician connect and verify this capability."),
                 "relay.tcp" => DiagnosticErrors.From(check, new TimeoutException()) with { Endpoint = "Outbound TCP to relay.example.invalid:21117" },
                 "ssh.account" => check.Result(DiagnosticStatus.Failed, "SSH-ACCOUNT-DISABLED", "The support account is disabled or locked out.",

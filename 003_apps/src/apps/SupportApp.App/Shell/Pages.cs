@@ -98,7 +98,7 @@ internal sealed class UpdatesPanel : UserControl
         hint.Text = (value.Code is null ? "" : "Code: " + value.Code + "\n") + value.Hint;
         check.Enabled = !controller.IsWorking;
         update.Enabled = controller.CanInstall && !controller.IsWorking;
-        later.Enabled = controller.CanInstall && value.State != UpdateState.Downloaded;
+        later.Enabled = controller.CanInstall && value.State != UpdateState.Ready;
         retry.Visible = value.Code == "UPDATE_ROLLED_BACK";
         retry.Enabled = !controller.IsWorking;
         progress.Visible = value.State == UpdateState.Downloading;
