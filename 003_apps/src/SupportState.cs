@@ -125,7 +125,6 @@ internal static class TerminalSupport
 
     internal static Task EnableAsync()
     {
-        PayloadStore.RejectReparsePoints(Resources.InstallDirectory);
         Resources.Extract("Psmux", HostPath);
         TerminalLease.Activate(LeasePath);
         return Task.CompletedTask;
@@ -145,13 +144,13 @@ internal static class ServiceSupport
 
     internal static async Task StartAsync(bool persistent, bool enableSsh, string userConfig)
     {
-        SetCleanupPending(1);
         var executable = SystemServices.InstalledRustDesk();
         try
         {
             var userIdentity = RustDeskController.Read(Path.Combine(userConfig, "RustDesk.toml"));
             var serviceIdentity = RustDeskController.Read(Path.Combine(RustDeskController.ServiceConfig, "RustDesk.toml"));
             var identity = IdentityMigration.Select(userIdentity, serviceIdentity);
+            SetCleanupPending(1);
             var serviceOptions = Path.Combine(RustDeskController.ServiceConfig, "RustDesk2.toml");
             var options = File.Exists(serviceOptions) ? null : RustDeskController.Read(Path.Combine(userConfig, "RustDesk2.toml"));
             if (executable is not null && SystemServices.Query("RustDesk").Running) await StopServiceAsync();
@@ -184,7 +183,7 @@ internal static class ServiceSupport
             await CustomerServices.SetStateAsync("RustDesk", "Manual");
         }
         RustDeskController.StopConfiguration(RustDeskController.ServiceConfig);
-        File.Delete(Resources.DiagnosticEndpointsFile);
+        if (File.Exists(Resources.DiagnosticEndpointsFile)) File.Delete(Resources.DiagnosticEndpointsFile);
         SetCleanupPending(0);
     }
 

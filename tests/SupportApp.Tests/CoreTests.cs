@@ -166,6 +166,8 @@ public sealed class CoreTests : IDisposable
         var bad = Package(("./rustdesk.exe", "server"), ("./../escape.dll", "x"), ("./b.dll", "b"));
         Assert.Throws<InvalidDataException>(() => RustDeskPayload.Extract(new MemoryStream(bad), Path.Combine(folder, "bad"), Convert.ToHexString(SHA256.HashData(bad))));
         Assert.False(File.Exists(Path.Combine(folder, "escape.dll")));
+        Directory.CreateSymbolicLink(Path.Combine(folder, "link"), Path.Combine(folder, "out"));
+        Assert.Throws<IOException>(() => RustDeskPayload.Extract(new MemoryStream(good), Path.Combine(folder, "link", "inner"), Convert.ToHexString(SHA256.HashData(good))));
     }
 
     [Fact]

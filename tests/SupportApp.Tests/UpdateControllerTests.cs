@@ -72,6 +72,29 @@ public sealed class UpdateControllerTests : IDisposable
     }
 
     [Fact]
+    public async Task InstallWaitsForBlockingReasonCountsDownAndLaterPostpones()
+    {
+        var version = $"{Assembly.GetEntryAssembly()!.GetName().Version!.Major + 1}.0.0";
+        var payload = "new version"u8.ToArray();
+        var release = UpdateTests.Release(version, payload);
+        files[$"/updates/customer/win-x64/latest.json"] = System.Text.Encoding.UTF8.GetBytes(UpdateManifest.Sign(release, key));
+        files[release.PayloadPath] = payload;
+        string? blocking = "Update downloaded — waiting for support to stop.";
+        using var controller = new UpdateController(Context, address, () => blocking, () => { }, []);
+
+        await controller.CheckAsync();
+        Assert.Equal((UpdateState.Waiting, blocking), (controller.Status.State, controller.Status.Message));
+
+        blocking = null;
+        controller.RequestInstall();
+        Assert.Equal(UpdateState.Countdown, controller.Status.State);
+
+        controller.Later();
+        Assert.Equal(UpdateState.Waiting, controller.Status.State);
+        Assert.Contains("postponed", controller.Status.Message);
+    }
+
+    [Fact]
     public void StartupRecoversInterruptedUpdateAndOffersRetry()
     {
         var context = Context;
