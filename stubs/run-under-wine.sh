@@ -9,6 +9,7 @@ if ! command -v wine >/dev/null || ! command -v Xvfb >/dev/null; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y wine wine64 xvfb fonts-liberation
 fi
+if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a -s "-screen 0 1280x900x24" bash "$0" "$@"; fi
 dotnet publish "$top/stubs/rustdesk/RustDeskStandIn.csproj" -c Release -r win-x64 --self-contained \
     -p:PublishSingleFile=true -p:PublishTrimmed=true -o "$out/rustdesk"
 sha=$(dotnet run --project "$top/stubs/packer/RustDeskPacker.csproj" -- "$out/rustdesk.pkg" \
@@ -22,5 +23,6 @@ export DOTNET_EnableWriteXorExecute=0
 printf 'REGEDIT4\n\n[HKEY_CURRENT_USER\\Software\\Wine\\Fonts\\Replacements]\n"Segoe UI"="Liberation Sans"\n"Microsoft Sans Serif"="Liberation Sans"\n' > "$out/fonts.reg"
 # The update server is a setting: point it at this machine, so no run here looks up the vendor's server.
 export SUPPORTAPP_UPDATE_SERVER=${SUPPORTAPP_UPDATE_SERVER:-http://127.0.0.1:8089/}
-run() { wineboot -i >/dev/null 2>&1; wine regedit "$out/fonts.reg"; wine "$out/SupportApp/SupportApp.exe" "$@"; }
-if [ -n "${DISPLAY:-}" ]; then run "$@"; else export -f run; export out; xvfb-run -a -s "-screen 0 1280x900x24" bash -c 'run "$@"' run "$@"; fi
+wineboot -i >/dev/null 2>&1
+wine regedit "$out/fonts.reg"
+wine "$out/SupportApp/SupportApp.exe" "$@"
