@@ -73,9 +73,8 @@ internal static class CustomerServices
 /// <summary>Child processes: plain, elevated helper, and Windows PowerShell.</summary>
 internal static class ProcessRunner
 {
-    internal static Task<ProcessResult> RunAsync(string file, IEnumerable<string> arguments, TimeSpan timeout) => RunAsync(file, arguments, timeout, null);
-
-    internal static async Task<ProcessResult> RunAsync(string file, IEnumerable<string> arguments, TimeSpan timeout, string? input)
+    /// <summary>Runs a program and returns its exit code and output; TimeoutException after ending it on timeout.</summary>
+    internal static async Task<ProcessResult> RunAsync(string file, IEnumerable<string> arguments, TimeSpan timeout, string? input = null)
     {
         var start = new ProcessStartInfo(file) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = input is not null };
         foreach (var argument in arguments) start.ArgumentList.Add(argument);

@@ -8,16 +8,10 @@ public static class PrivateDirectory
 {
     /// <summary>Creates the folder with an Administrators and SYSTEM only ACL, or checks that an existing one has it.</summary>
     /// <exception cref="IOException">The folder is a link, or someone else can change it.</exception>
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     public static void CreateOrValidate(string path)
     {
         PayloadStore.RejectReparsePoints(path);
-        if (!OperatingSystem.IsWindows())
-        {
-            if (!Directory.Exists(path)) Directory.CreateDirectory(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            else if ((File.GetUnixFileMode(path) & (UnixFileMode.GroupWrite | UnixFileMode.OtherWrite)) != 0)
-                throw new IOException("The protected folder can be changed by other users: " + path);
-            return;
-        }
         var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
         var system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
         if (!Directory.Exists(path))
