@@ -47,9 +47,7 @@ public static class UpdateWorker
         var journal = UpdateTransaction.NewJournal(context, release, arguments, token) with { WorkerHash = UpdatePaths.Hash(worker) };
         UpdateTransaction.Save(context, journal);
         var machine = bootstrap || UpdatePaths.Same(context.ExecutablePath, MachineExecutable(context));
-        var start = new ProcessStartInfo(worker) { UseShellExecute = machine, Verb = machine ? "runas" : "" };
-        foreach (var argument in new[] { WorkerSwitch, context.ExecutablePath, token }.Concat(bootstrap ? [BootstrapSwitch] : [])) start.ArgumentList.Add(argument);
-        try { using var _ = Process.Start(start); }
+        try { using var _ = Start(worker, new[] { WorkerSwitch, context.ExecutablePath, token }.Concat(bootstrap ? [BootstrapSwitch] : []), elevated: machine); }
         catch
         {
             journal.Status = "rolled-back";
@@ -175,9 +173,7 @@ public static class UpdateWorker
         var health = Path.Combine(UpdatePaths.StateDirectory(context.ExecutablePath), "healthy.json");
         UpdatePaths.RejectLinks(health);
         File.Delete(health);
-        var start = new ProcessStartInfo(executable) { UseShellExecute = false };
-        foreach (var argument in journal.Arguments.Append(TokenSwitch).Append(token)) start.ArgumentList.Add(argument);
-        using var candidate = Process.Start(start) ?? throw new IOException("The new version could not be started.");
+        using var candidate = Start(executable, journal.Arguments.Append(TokenSwitch).Append(token));
         journal.CandidatePid = candidate.Id;
         journal.CandidateCreated = UpdateProcessIdentity.GetStartIdentity(candidate);
         UpdateTransaction.Save(context, journal);
@@ -197,9 +193,14 @@ public static class UpdateWorker
 
     private static void StartApp(string executable, string[] arguments)
     {
-        var start = new ProcessStartInfo(executable) { UseShellExecute = false };
+        using var _ = Start(executable, arguments);
+    }
+
+    private static Process Start(string executable, IEnumerable<string> arguments, bool elevated = false)
+    {
+        var start = new ProcessStartInfo(executable) { UseShellExecute = elevated, Verb = elevated ? "runas" : "" };
         foreach (var argument in arguments) start.ArgumentList.Add(argument);
-        using var _ = Process.Start(start);
+        return Process.Start(start) ?? throw new IOException("The process could not be started: " + executable);
     }
 
     private static bool Alive(int pid, long created)
