@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -55,5 +56,15 @@ public sealed class UpdateTests : IDisposable
 
         Assert.Equal(status, outcome.Status);
         Assert.Equal(installed, File.ReadAllText(Context.ExecutablePath));
+    }
+
+    [Fact]
+    public void StartIdentityIsWhatAnotherProcessReads()
+    {
+        // The worker records the candidate's identity and the candidate checks its own: both must read the same value.
+        if (!OperatingSystem.IsLinux()) return;
+        using var reader = Process.Start(new ProcessStartInfo("sh", ["-c", $"sed 's/.*) //' /proc/{Environment.ProcessId}/stat | cut -d' ' -f20"]) { RedirectStandardOutput = true })!;
+        using var current = Process.GetCurrentProcess();
+        Assert.Equal(reader.StandardOutput.ReadToEnd().Trim(), UpdateProcessIdentity.GetStartIdentity(current).ToString());
     }
 }

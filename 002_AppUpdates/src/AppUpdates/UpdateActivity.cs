@@ -28,5 +28,11 @@ public static class UpdateActivity
 /// <summary>Tells a process from a later one that reuses its id.</summary>
 public static class UpdateProcessIdentity
 {
-    public static long GetStartIdentity(Process process) => process.StartTime.ToUniversalTime().Ticks;
+    /// <remarks>
+    /// On Linux .NET derives StartTime from a boot time each process computes anew, so two processes disagree on it:
+    /// there the identity is the starttime field of /proc/&lt;pid&gt;/stat (field 22, clock ticks since boot).
+    /// </remarks>
+    public static long GetStartIdentity(Process process) => OperatingSystem.IsLinux()
+        ? long.Parse(File.ReadAllText($"/proc/{process.Id}/stat").Split(')')[^1].Split(' ', StringSplitOptions.RemoveEmptyEntries)[19])
+        : process.StartTime.ToUniversalTime().Ticks;
 }

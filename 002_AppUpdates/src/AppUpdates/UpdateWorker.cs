@@ -15,11 +15,14 @@ public static class UpdateWorker
 
     internal static string DownloadPath(UpdateContext context) => Path.Combine(UpdatePaths.StateDirectory(context.ExecutablePath), "download");
     internal static string EnvelopePath(UpdateContext context) => Path.Combine(UpdatePaths.StateDirectory(context.ExecutablePath), "download.json");
-    private static string MachineExecutable(UpdateContext context) => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Path.GetFileNameWithoutExtension(context.ExecutablePath), Path.GetFileName(context.ExecutablePath));
+    // Where there is no Program Files folder (Linux), there is no machine-installed copy.
+    private static string? MachineExecutable(UpdateContext context) => Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) is not { Length: > 0 } programs ? null
+        : Path.Combine(programs, Path.GetFileNameWithoutExtension(context.ExecutablePath), Path.GetFileName(context.ExecutablePath));
+    private static bool IsMachineCopy(UpdateContext context) => MachineExecutable(context) is { } machine && UpdatePaths.Same(context.ExecutablePath, machine);
     private static string MachineDirectory(UpdateContext context) => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Path.GetFileNameWithoutExtension(context.ExecutablePath), "Updates");
-    private static MachineReplacement Machine(UpdateContext context) => new(MachineDirectory(context), [MachineExecutable(context)], context);
+    private static MachineReplacement Machine(UpdateContext context)
+        => new(MachineDirectory(context), [MachineExecutable(context) ?? throw new IOException("This system has no machine-installed copy.")], context);
 
     /// <summary>Whether an administrator-installed copy of this app exists on the machine.</summary>
     public static bool HasMachineInstallation(UpdateContext context) => File.Exists(MachineExecutable(context));
@@ -43,10 +46,11 @@ public static class UpdateWorker
             throw new UpdateError("UPDATE_RECOVERY_PENDING", "An earlier update has not finished.", "Close every copy of the app and start it again to recover it.");
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         var worker = Path.Combine(state, "worker.exe");
-        UpdateTransaction.CopyDurably(Environment.ProcessPath ?? throw new IOException("The running executable is unknown."), worker);
+        var self = Environment.ProcessPath ?? throw new IOException("The running executable is unknown.");
+        UpdateTransaction.CopyDurably(self, worker, OperatingSystem.IsWindows() ? null : self);   // the worker must stay executable on Linux
         var journal = UpdateTransaction.NewJournal(context, release, arguments, token) with { WorkerHash = UpdatePaths.Hash(worker) };
         UpdateTransaction.Save(context, journal);
-        var machine = bootstrap || UpdatePaths.Same(context.ExecutablePath, MachineExecutable(context));
+        var machine = bootstrap || IsMachineCopy(context);
         try { using var _ = Start(worker, new[] { WorkerSwitch, context.ExecutablePath, token }.Concat(bootstrap ? [BootstrapSwitch] : []), elevated: machine); }
         catch
         {
@@ -151,7 +155,7 @@ public static class UpdateWorker
         using (gate)
         {
             var payload = DownloadPath(context);
-            var machine = bootstrap || UpdatePaths.Same(context.ExecutablePath, MachineExecutable(context));
+            var machine = bootstrap || IsMachineCopy(context);
             Func<bool, CancellationToken, Task>? finalize = null;
             if (machine)
             {
@@ -211,6 +215,6 @@ public static class UpdateWorker
             using var process = Process.GetProcessById(pid);
             return !process.HasExited && UpdateProcessIdentity.GetStartIdentity(process) == created;
         }
-        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception) { return false; }
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception or IOException) { return false; }
     }
 }
