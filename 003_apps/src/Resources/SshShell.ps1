@@ -9,6 +9,8 @@ function Invoke-SupportShellState {
     $ErrorActionPreference = 'Stop'
     $registry = 'HKLM:\SOFTWARE\OpenSSH'
     $record = Join-Path $StateDirectory 'ssh-shell-state.json'
+    # Left by the first record: from then on the recorded values are the customer's, never an older SupportApp's.
+    $recorded = Join-Path $StateDirectory 'ssh-shell-recorded'
     $shell = Join-Path ([Environment]::SystemDirectory) 'WindowsPowerShell\v1.0\powershell.exe'
     $names = 'DefaultShell', 'DefaultShellCommandOption'
     function Read-Value($name) { (Get-ItemProperty -LiteralPath $registry -Name $name -ErrorAction SilentlyContinue).$name }
@@ -18,9 +20,10 @@ function Invoke-SupportShellState {
             if (!(Test-Path -LiteralPath $record)) {
                 $original = @{}
                 # An older SupportApp set the shell without a record: its value is not the customer's original.
-                foreach ($name in $names) { $original[$name] = if ($LegacyInstalled -and (Read-Value 'DefaultShell') -eq $shell) { $null } else { Read-Value $name } }
+                foreach ($name in $names) { $original[$name] = if ($LegacyInstalled -and !(Test-Path -LiteralPath $recorded) -and (Read-Value 'DefaultShell') -eq $shell) { $null } else { Read-Value $name } }
                 New-Item -ItemType Directory -Path $StateDirectory -Force | Out-Null
                 $original | ConvertTo-Json | Set-Content -LiteralPath $record -Encoding UTF8
+                Set-Content -LiteralPath $recorded -Value '1'
             }
             if (!(Test-Path -LiteralPath $registry)) { New-Item -Path $registry -Force | Out-Null }
             New-ItemProperty -LiteralPath $registry -Name DefaultShell -Value $shell -PropertyType String -Force | Out-Null
