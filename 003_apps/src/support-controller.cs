@@ -29,6 +29,8 @@ namespace SupportApp
         private Process server;
         private bool configuredPortable;
         private bool revokingActivation;
+        // The ID reads still running: their `--get-id` is a rustdesk process too, so Stop support lets them end before it looks for a running server.
+        private Task idQuery = Task.CompletedTask;
         private static string LastIdFile => Path.Combine(Resources.DataDirectory, "last-support-id.txt");
         private static string ActivationFile => Path.Combine(Resources.DataDirectory, "persistent-activation.json");
         private static string UserConfig => Resources.UserConfigDirectory;
@@ -122,6 +124,7 @@ namespace SupportApp
 
         public async Task StopDesktopAsync()
         {
+            await Task.WhenAny(idQuery);
             revokingActivation |= service.MayStop || server != null || configuredPortable;
             await CleanupSteps.RunAsync(
                 async () =>
@@ -185,8 +188,12 @@ namespace SupportApp
             if (File.Exists(ActivationFile)) File.Delete(ActivationFile);
         }
 
-        internal async Task<string> ReadIdAsync() =>
-            await LiveSession.ReadIdAsync(() => Started, ReadNativeIdAsync, expectedId);
+        internal async Task<string> ReadIdAsync()
+        {
+            var read = LiveSession.ReadIdAsync(() => Started, ReadNativeIdAsync, expectedId);
+            idQuery = idQuery.IsCompleted ? read : Task.WhenAll(idQuery, read);
+            return await read;
+        }
 
         private async Task<string> ReadNativeIdAsync()
         {
