@@ -14,7 +14,7 @@ dotnet publish "$top/stubs/rustdesk/RustDeskStandIn.csproj" -c Release -r win-x6
     -p:PublishSingleFile=true -p:PublishTrimmed=true -o "$out/rustdesk"
 sha=$(dotnet run --project "$top/stubs/packer/RustDeskPacker.csproj" -- "$out/rustdesk.pkg" \
     "$out/rustdesk/rustdesk.exe" "$top/stubs/STAND-IN.txt" "$top/stubs/rustdesk/Program.cs" | tail -n 1)
-dotnet publish "$top/003_apps/src/SupportApp.csproj" -c Release -r win-x64 --self-contained \
+dotnet publish "$top/src/SupportApp/SupportApp.csproj" -c Release -r win-x64 --self-contained \
     -p:RustDeskPackage="$out/rustdesk.pkg" -p:RustDeskSha256="$sha" -o "$out/SupportApp"
 export WINEDEBUG=${WINEDEBUG:--all}
 # .NET's W^X code pages end in an internal CLR error under Wine 8.
