@@ -19,9 +19,9 @@ public static class IdentityMigration
         var found = new List<string>();
         foreach (Match line in Regex.Matches(rootDocument, @"(?m)^\s*(?:enc_id|id|'enc_id'|'id'|""enc_id""|""id"")\s*=\s*(.*?)\s*$"))
         {
-            var value1 = Regex.Match(line.Groups[1].Value, @"^(['""])(.*?)\1\s*(?:#.*)?$");
-            if (!value1.Success) throw new InvalidDataException("RustDesk identity could not be safely read; no identity was overwritten.");
-            if (value1.Groups[2].Value.Length > 0) found.Add(value1.Groups[1].Value + value1.Groups[2].Value + value1.Groups[1].Value);
+            var quoted = Regex.Match(line.Groups[1].Value, @"^(['""])(.*?)\1\s*(?:#.*)?$");
+            if (!quoted.Success) throw new InvalidDataException("RustDesk identity could not be safely read; no identity was overwritten.");
+            if (quoted.Groups[2].Value.Length > 0) found.Add(quoted.Groups[1].Value + quoted.Groups[2].Value + quoted.Groups[1].Value);
         }
         if (found.Count > 1) throw new InvalidDataException("RustDesk configuration contains ambiguous identity fields; no identity was overwritten.");
         return found.SingleOrDefault() ?? "";
