@@ -130,6 +130,4 @@ public static class UpdateManifest
         new(code, message, "Retry checking for updates. If this persists, use the official download portal at https://support.vendor.example (TCP 443) and contact support.");
 }
 
-public sealed record UpdateContext(string App, string Platform, string PublicKeyPem, string ExecutablePath, bool CustomerMachine = false)
-{
-}
+public sealed record UpdateContext(string App, string Platform, string PublicKeyPem, string ExecutablePath, bool CustomerMachine = false);

@@ -155,7 +155,7 @@ public static class UpdateTransaction
         return outcome;
     }
 
-    internal static string TokenHash(string token) => Convert.ToHexString(SHA256.HashData(UTF8Encoding.UTF8.GetBytes(token)));
+    internal static string TokenHash(string token) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token)));
 
     internal static UpdateOutcome JournalOutcome(UpdateJournal journal, string status, string version, string message)
         => new(status, version, (journal.FailureMessage is null ? "" : journal.FailureMessage + " ") + message)
@@ -163,7 +163,7 @@ public static class UpdateTransaction
 
     internal static UpdateOutcome RestoreLocked(UpdateContext context, UpdateJournal journal, string message)
     {
-        var verified = UpdateManifest.Verify(journal.Envelope, context.PublicKeyPem, context.App, context.Platform).Release;
+        var release = UpdateManifest.Verify(journal.Envelope, context.PublicKeyPem, context.App, context.Platform).Release;
         var backup = UpdatePaths.BackupPath(context.ExecutablePath);
         UpdatePaths.RejectLinks(backup);
         UpdatePaths.RejectLinks(context.ExecutablePath);
@@ -173,7 +173,7 @@ public static class UpdateTransaction
         {
             journal.Status = "rolled-back";
             Save(context, journal);
-            return Record(context, JournalOutcome(journal, "rolled-back", verified.Version, message));
+            return Record(context, JournalOutcome(journal, "rolled-back", release.Version, message));
         }
         try
         {
@@ -183,13 +183,13 @@ public static class UpdateTransaction
             File.Move(copy, context.ExecutablePath, true);
             journal.Status = "rolled-back";
             Save(context, journal);
-            return Record(context, JournalOutcome(journal, "rolled-back", verified.Version, message));
+            return Record(context, JournalOutcome(journal, "rolled-back", release.Version, message));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             journal.Status = "rollback-pending";
             Save(context, journal);
-            return Record(context, JournalOutcome(journal, "rollback-pending", verified.Version, "Close the new application. Its previous version will be restored on the next launch."));
+            return Record(context, JournalOutcome(journal, "rollback-pending", release.Version, "Close the new application. Its previous version will be restored on the next launch."));
         }
     }
 
