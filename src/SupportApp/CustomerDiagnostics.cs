@@ -317,7 +317,6 @@ internal sealed class CustomerDiagnostics
         }
     }
 
-    private const int MaximumEndpointCopyBytes = 4096;
     private const int MaximumConfigBytes = 1024 * 1024;
     internal static IEnumerable<SshLogEntry> ReadSshLog(DateTimeOffset since)
     {
@@ -348,7 +347,7 @@ internal sealed class CustomerDiagnostics
         {
             return null;
         }
-        if (info.Length > MaximumEndpointCopyBytes)
+        if (info.Length > DiagnosticEndpointCopy.MaxLength)
         {
             throw new InvalidDataException();
         }
