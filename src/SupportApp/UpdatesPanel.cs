@@ -5,7 +5,7 @@ namespace SupportApp;
 
 internal sealed class UpdatesPanel : UserControl
 {
-    private AppUpdates.UpdateController? controller;
+    private UpdateController? controller;
     private bool rendering;
     private readonly Label versions = new() { AutoSize = true };
     private readonly Label status = new() { AutoSize = true };
@@ -55,13 +55,13 @@ internal sealed class UpdatesPanel : UserControl
             setupHint.Text = "Machine update setup was interrupted. Finish Set up machine updates before starting support. Setup closes this app; reopen it normally afterward.";
         panel.Controls.Add(setup);
         panel.Controls.Add(setupHint);
-        void refreshSetup()
+        void RefreshSetup()
         {
             try { setup.Visible = setupHint.Visible = preview || UpdateWorker.HasMachineInstallation(CustomerUpdate.Context); }
             catch { setup.Visible = setupHint.Visible = true; }
         }
-        VisibleChanged += (_, _) => { if (Visible) refreshSetup(); };
-        refreshSetup();
+        VisibleChanged += (_, _) => { if (Visible) RefreshSetup(); };
+        RefreshSetup();
         automatic.CheckedChanged += (_, _) => { if (!rendering) controller?.SetEnabled(automatic.Checked); };
         check.Click += async (_, _) => { if (controller is not null) await controller.CheckAsync(); };
         update.Click += (_, _) => controller?.RequestInstall();
@@ -76,11 +76,11 @@ internal sealed class UpdatesPanel : UserControl
             try { await Bootstrap(); }
             catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == 1223) { hint.Text = "UPDATE_ADMIN_CANCELLED: Administrator setup was cancelled. You can try again when ready."; }
             catch (UpdateError e) { hint.Text = e.Code + ": " + e.Message + "\n" + e.Hint; }
-            catch (Exception e) { var update = UpdateError.From(e); hint.Text = update.Code + ": " + update.Message + "\n" + update.Hint; }
+            catch (Exception e) { var error = UpdateError.From(e); hint.Text = error.Code + ": " + error.Message + "\n" + error.Hint; }
         };
     }
 
-    internal void Bind(AppUpdates.UpdateController value)
+    internal void Bind(UpdateController value)
     {
         controller = value;
         value.Changed += Render;
