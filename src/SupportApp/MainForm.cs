@@ -117,9 +117,9 @@ internal sealed class MainForm : Form {
 
         if (!preview) {
             Enabled = false;
-            updater = new CustomerUpdate(this, () => UpdateBlockingReason(), () => { allowExit = true; Close(); });
+            updater = new CustomerUpdate(this, UpdateBlockingReason, () => { allowExit = true; Close(); });
             updatesPanel.Bind(updater.Controller);
-            updater.Controller.Changed += () => { var deferredAdjusting = updater.Controller.Status.State == UpdateState.Countdown; var showBanner = deferredAdjusting && !updateBanner.Visible; countdownText.Text = updater.Controller.Status.Message; updateBanner.Visible = deferredAdjusting; if (showBanner && (!Visible || WindowState == FormWindowState.Minimized)) Restore(); };
+            updater.Controller.Changed += () => { var countingDown = updater.Controller.Status.State == UpdateState.Countdown; var showBanner = countingDown && !updateBanner.Visible; countdownText.Text = updater.Controller.Status.Message; updateBanner.Visible = countingDown; if (showBanner && (!Visible || WindowState == FormWindowState.Minimized)) Restore(); };
             updatesPanel.Bootstrap = async () => {
                 if (UpdateBlockingReason() is { } blocked) throw new UpdateError("UPDATE_BUSY", blocked, "Finish the indicated work before setting up updates.", null);
                 Enabled = false;
