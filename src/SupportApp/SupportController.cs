@@ -251,8 +251,7 @@ namespace SupportApp
             var options = Path.Combine(directory, "RustDesk2.toml");
             if (File.Exists(options) && (File.GetAttributes(options) & FileAttributes.ReparsePoint) != 0)
                 throw new IOException("RustDesk configuration cannot be a filesystem link.");
-            var journal = ConfigurationLifecycle.Journal(directory);
-            journal.Restore();
+            ConfigurationLifecycle.Journal(directory).Restore();
         }
         internal static string Read(string file) => File.Exists(file) ? File.ReadAllText(file) : "";
         internal static void AtomicWrite(string file, string content)
@@ -359,7 +358,7 @@ namespace SupportApp
                 }
                 var msi = Resources.ExtractSsh();
                 var dataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ssh");
-                SupportApp.Core.PrivateDirectory.CreateOrValidate(dataRoot);
+                PrivateDirectory.CreateOrValidate(dataRoot);
                 var config = Path.Combine(dataRoot, "sshd_config");
                 if (!File.Exists(config))
                     File.WriteAllText(config, "# Created by SupportApp. Reach this server through RustDesk TCP tunneling.\r\n" +
@@ -385,11 +384,11 @@ namespace SupportApp
             if (action is not ("Enable" or "Disable" or "AssertDisabled")) throw new ArgumentException("Invalid account action.");
             using var reader = new StreamReader(Resources.Open("SupportAccountScript"));
             var script = reader.ReadToEnd();
-            var id = "$ErrorActionPreference='Stop'; $supportSettings = [Console]::In.ReadToEnd() | ConvertFrom-Json; & {\n" + script +
+            var command = "$ErrorActionPreference='Stop'; $supportSettings = [Console]::In.ReadToEnd() | ConvertFrom-Json; & {\n" + script +
                 $"\n}} -Username $supportSettings.SshUsername -Action {action}" + (action == "Enable" ? " -Password (ConvertTo-SecureString $supportSettings.SshPassword -AsPlainText -Force)" : "");
             var settings = Resources.Settings();
             var input = JsonSerializer.Serialize(new { settings.SshUsername, SshPassword = action == "Enable" ? settings.SshPassword : null });
-            if ((await ProcessRunner.PowerShellAsync(id, null, input)).ExitCode != 0)
+            if ((await ProcessRunner.PowerShellAsync(command, null, input)).ExitCode != 0)
                 throw new IOException("The support administrator account could not be configured. Check for an existing unrelated account with the same name, domain restrictions, or Windows password policy. No unrelated account is overwritten.");
         }
 
@@ -400,10 +399,10 @@ namespace SupportApp
             using var registry = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\SupportApp");
             var legacy = registry?.GetValue("SupportAccountSid") is string ||
                 registry?.GetValue("ManagedSshService") is int managed && managed == 1;
-            var id = reader.ReadToEnd() + "\nInvoke-SupportShellState -Action " + action +
+            var command = reader.ReadToEnd() + "\nInvoke-SupportShellState -Action " + action +
                 " -StateDirectory '" + Resources.AdminDirectory.Replace("'", "''") + "'" +
                 (legacy ? " -LegacyInstalled" : "");
-            if ((await ProcessRunner.PowerShellAsync(id)).ExitCode != 0)
+            if ((await ProcessRunner.PowerShellAsync(command)).ExitCode != 0)
                 throw new IOException("SSH shell settings need cleanup or administrator recovery. Their restoration record was retained.");
         }
 
