@@ -155,12 +155,13 @@ internal sealed class MainForm : Form {
                 refresh.Stop();
                 try {
                 var current = await rustDesk.ReadIdAsync();
+                if (busy || !session.Active) return;
                 id.Text = current.Length > 0 ? current : "Server offline";
                 copy.Enabled = current.Length > 0;
                 if (lastObservedId is not null && lastObservedId != current) diagnostics.Invalidate("The support server identity or availability changed. Run checks again.");
                 lastObservedId = current;
                 if (current.Length == 0) status.Text = "The support server is unavailable. Use Stop support, then Start support to retry.";
-                } catch (Exception exception) { status.Text = exception.Message; id.Text = "Server offline"; copy.Enabled = false; diagnostics.Invalidate("The support server could not be verified. Run checks again."); } finally { if (!IsDisposed) refresh.Start(); }
+                } catch (Exception exception) { if (busy || !session.Active) return; status.Text = exception.Message; id.Text = "Server offline"; copy.Enabled = false; diagnostics.Invalidate("The support server could not be verified. Run checks again."); } finally { if (!IsDisposed) refresh.Start(); }
             };
             NetworkChange.NetworkAddressChanged += NetworkChanged;
             NetworkChange.NetworkAvailabilityChanged += NetworkAvailabilityChanged;
