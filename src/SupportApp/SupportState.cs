@@ -166,7 +166,7 @@ internal static class ServiceSupport
         {
             executable = Resources.ExtractRustDesk(Path.Combine(Resources.InstallDirectory, "RustDesk"));
             var create = await ProcessRunner.RunAsync(Path.Combine(Environment.SystemDirectory, "sc.exe"),
-                ["create", "RustDesk", "binPath=", "\"" + executable + "\" --service", "DisplayName=", "RustDesk Service"], TimeSpan.FromSeconds(30));
+                [SystemServices.Query("RustDesk").Exists ? "config" : "create", "RustDesk", "binPath=", "\"" + executable + "\" --service", "DisplayName=", "RustDesk Service"], TimeSpan.FromSeconds(30));
             if (create.ExitCode != 0) throw new IOException($"The RustDesk service could not be registered (sc.exe {create.ExitCode}).");
         }
         await CustomerServices.SetStateAsync("RustDesk", persistent ? "Automatic" : "Manual");
